@@ -96,4 +96,18 @@ public class CDRippingTests
 		Assert.Equal(52, new FileInfo(imported[1]).Length);
 	}
 
+	[Fact]
+	public void AutoImportFile()
+	{
+		List<string> imported = Host(delegate()
+		{
+			foreach (string path in new string[] { @"D:\Track02.cda", @"D:\Track01.cda" })
+			{
+				if (!Controller.Instance().EnqueueIsAlreadyExtracting(path)) Controller.Instance().AutoImportFile(path);
+			}
+		});
+		Assert.Equal(new string[] { Path.Combine(folder, "AudioCDTrack2.wav"), Path.Combine(folder, "AudioCDTrack1.wav") }, imported);
+		Assert.Equal(48, new FileInfo(imported[1]).Length);
+		Assert.Equal(52, new FileInfo(imported[0]).Length);
+	}
 }
