@@ -32,8 +32,8 @@ namespace CDRipping
 		/// </summary>
 		public static TrackId GetTrackFromPath(string path)
 		{
-			Match match = Regex.Match(path, @"^([a-z]):[\\/]track(\d\d?)\.cda$", RegexOptions.IgnoreCase);
-			if (!match.Success || int.Parse(match.Groups[2].Value) == 0) return null;
+			Match match = Regex.Match(path, @"^([a-z]):[\\/]track(0[1-9]|[1-9]\d)\.cda$", RegexOptions.IgnoreCase);
+			if (!match.Success) return null;
 			TrackId trackId = new TrackId();
 			trackId.drive = char.ToUpper(match.Groups[1].Value[0]);
 			trackId.trackNumber = int.Parse(match.Groups[2].Value) - 1;
