@@ -58,13 +58,20 @@ namespace CDRipping
 			// under a user-chosen name are not.
 			if (success && this.importingIntoSylenex)
 			{
-				if (OnImportTrack != null)
+				// Null once the user has closed the dialog, which may happen while this thread
+				// waits on it, so it is read again before each use.
+				CDRipperDialog dialog = cdDialog;
+				if (OnImportTrack != null && dialog != null)
 				{	
 					// This handler runs on the extraction thread, so the host callback is
 					// marshalled to the dialog's UI thread and waited for.
-					cdDialog.Invoke(OnImportTrack,new object[]{filename});
+					dialog.Invoke(OnImportTrack,new object[]{filename});
 				}
-				cdDialog.BeginInvoke(new VoidDelegate(cdDialog.UpdateVisualControls));
+				dialog = cdDialog;
+				if (dialog != null)
+				{
+					dialog.BeginInvoke(new VoidDelegate(dialog.UpdateVisualControls));
+				}
 			}
 			if (!success)
 			{
@@ -86,16 +93,18 @@ namespace CDRipping
 			{
 				lock(this)
 				{
-					if (queuedTracks.Count > 0)
+					// Null once the user has closed the dialog; queued paths then wait for a later batch
+					CDRipperDialog dialog = cdDialog;
+					if (queuedTracks.Count > 0 && dialog != null)
 					{
 						// One queued path is started per finished batch; the rest wait for later
 						// batches.
-						cdDialog.BeginInvoke(new AutoImportDelegate(AutoImportFile),new object[]{queuedTracks.Dequeue()});
+						dialog.BeginInvoke(new AutoImportDelegate(AutoImportFile),new object[]{queuedTracks.Dequeue()});
 					}
 					else
-						if (!Testing)
+						if (!Testing && dialog != null)
 					{
-						cdDialog.BeginInvoke(new VoidDelegate(cdDialog.Close));
+						dialog.BeginInvoke(new VoidDelegate(dialog.Close));
 					}
 					extracting = false;
 				}

@@ -94,6 +94,20 @@ public class CDRippingTests
 		});
 		Assert.Equal(new string[] { Path.Combine(folder, "AudioCDTrack1.wav"), Path.Combine(folder, "AudioCDTrack2.wav") }, imported);
 		Assert.Equal(52, new FileInfo(imported[1]).Length);
+
+		// The user closes the dialog before the extraction's callbacks reach it; the next extraction can still start
+		ManualResetEvent closed = new ManualResetEvent(false);
+		Host(delegate()
+		{
+			Controller.Instance().OnFileCreated = delegate(string filename) { closed.WaitOne(); };
+			Controller.Instance().Show();
+			Form dialog = Application.OpenForms[0];
+			dialog.Disposed += delegate(object sender, EventArgs e) { closed.Set(); };
+			dialog.Controls.OfType<ListBox>().Single().SetSelected(0, true);
+			dialog.Controls.OfType<Button>().Single(button => button.Text == "Import").PerformClick();
+			dialog.BeginInvoke(new MethodInvoker(dialog.Close));
+		});
+		Assert.True(SpinWait.SpinUntil(delegate() { return Controller.Instance().GetTrackLength(@"D:\Track01.cda") > 0; }, 30000));
 	}
 
 	[Fact]
