@@ -287,7 +287,7 @@ namespace CDRipping
 				// Calculate destination filename
 				if(!importIntoSylenex)
 				{
-					// If multiple tracks, select first track as base filenametrack
+					// If multiple tracks, select first track as base filename
 					if (multitrack)
 					{
 						extractTrackTo = InventNewFilename(newFileName,track+1);
